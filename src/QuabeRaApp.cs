@@ -829,7 +829,7 @@ namespace QuabeRa
         /// <summary>
         /// This method is called after main program execution
         /// </summary>
-        public virtual void OnStop()
+        public override void OnStop()
         {
             KSeF.Dispose();
             KSeF = null;
