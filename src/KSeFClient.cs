@@ -126,7 +126,13 @@ namespace QuabeRa
             using X509Certificate2 cert = X509Certificate2.CreateFromEncryptedPem(Konf.Cert, Konf.Certkey, Konf.Certpass);
             XmlDocument doc = new() { PreserveWhitespace = true };
             doc.LoadXml($"<AuthTokenRequest xmlns=\"http://ksef.mf.gov.pl/auth/token/2.0\"><Challenge>{challenge}</Challenge><ContextIdentifier><Nip>{Konf.Identvalue}</Nip></ContextIdentifier><SubjectIdentifierType>certificateSubject</SubjectIdentifierType></AuthTokenRequest>");
-            SignedXml sx = new(doc) { SigningKey = cert.GetRSAPrivateKey() };
+            XmlDocument q = new();
+            q.LoadXml($"<xades:QualifyingProperties xmlns:xades=\"{xades}\" xmlns:ds=\"{SignedXml.XmlDsigNamespaceUrl}\" Target=\"#Signature\"><xades:SignedProperties Id=\"SignedProperties\"><xades:SignedSignatureProperties>" +
+                $"<xades:SigningTime>{DateTime.UtcNow:yyyy-MM-ddTHH:mm:ssZ}</xades:SigningTime><xades:SigningCertificate><xades:Cert><xades:CertDigest>" +
+                $"<ds:DigestMethod Algorithm=\"{SignedXml.XmlDsigSHA256Url}\"/><ds:DigestValue>{Convert.ToBase64String(cert.GetCertHash(HashAlgorithmName.SHA256))}</ds:DigestValue></xades:CertDigest>" +
+                $"<xades:IssuerSerial><ds:X509IssuerName>{SecurityElement.Escape(cert.Issuer)}</ds:X509IssuerName><ds:X509SerialNumber>{System.Numerics.BigInteger.Parse("0" + cert.SerialNumber, NumberStyles.HexNumber)}</ds:X509SerialNumber></xades:IssuerSerial>" +
+                "</xades:Cert></xades:SigningCertificate></xades:SignedSignatureProperties></xades:SignedProperties></xades:QualifyingProperties>");
+            XadesSignedXml sx = new(doc, q) { SigningKey = cert.GetRSAPrivateKey() };
             sx.Signature.Id = "Signature";
             sx.SignedInfo.CanonicalizationMethod = SignedXml.XmlDsigExcC14NTransformUrl;
             sx.SignedInfo.SignatureMethod = SignedXml.XmlDsigRSASHA256Url;
@@ -134,12 +140,6 @@ namespace QuabeRa
             r.AddTransform(new XmlDsigEnvelopedSignatureTransform());
             r.AddTransform(new XmlDsigExcC14NTransform());
             sx.AddReference(r);
-            XmlDocument q = new();
-            q.LoadXml($"<xades:QualifyingProperties xmlns:xades=\"{xades}\" xmlns:ds=\"{SignedXml.XmlDsigNamespaceUrl}\" Target=\"#Signature\"><xades:SignedProperties Id=\"SignedProperties\"><xades:SignedSignatureProperties>" +
-                $"<xades:SigningTime>{DateTime.UtcNow:yyyy-MM-ddTHH:mm:ssZ}</xades:SigningTime><xades:SigningCertificate><xades:Cert><xades:CertDigest>" +
-                $"<ds:DigestMethod Algorithm=\"{SignedXml.XmlDsigSHA256Url}\"/><ds:DigestValue>{Convert.ToBase64String(cert.GetCertHash(HashAlgorithmName.SHA256))}</ds:DigestValue></xades:CertDigest>" +
-                $"<xades:IssuerSerial><ds:X509IssuerName>{SecurityElement.Escape(cert.Issuer)}</ds:X509IssuerName><ds:X509SerialNumber>{System.Numerics.BigInteger.Parse("0" + cert.SerialNumber, NumberStyles.HexNumber)}</ds:X509SerialNumber></xades:IssuerSerial>" +
-                "</xades:Cert></xades:SigningCertificate></xades:SignedSignatureProperties></xades:SignedProperties></xades:QualifyingProperties>");
             sx.AddObject(new DataObject { Data = q.ChildNodes });
             Reference p = new("#SignedProperties") { Type = "http://uri.etsi.org/01903#SignedProperties", DigestMethod = SignedXml.XmlDsigSHA256Url };
             p.AddTransform(new XmlDsigExcC14NTransform());
@@ -148,6 +148,16 @@ namespace QuabeRa
             sx.ComputeSignature();
             doc.DocumentElement.AppendChild(doc.ImportNode(sx.GetXml(), true));
             return doc.OuterXml;
+        }
+
+        /// <summary>
+        /// SignedXml, który znajduje też elementy z Id w xades:QualifyingProperties (przed dołączeniem podpisu do dokumentu)
+        /// </summary>
+        private class XadesSignedXml : SignedXml
+        {
+            private readonly XmlDocument Xades;
+            public XadesSignedXml(XmlDocument doc, XmlDocument xades) : base(doc) => Xades = xades;
+            public override XmlElement GetIdElement(XmlDocument doc, string id) => base.GetIdElement(doc, id) ?? base.GetIdElement(Xades, id);
         }
 
         private static string Tekst(JsonElement e, params string[] sciezka)
