@@ -418,7 +418,7 @@ namespace QuabeRa
                     catch (Exception ex)
                     {
                         t.Rollback();
-                        L?.Error($"Wyjątek w czasie konwersji xml do pdf: {ex} {Stoper.Stop()}");
+                        L?.Error($"Wyjątek w czasie konwersji xml do html: {ex} {Stoper.Stop()}");
                     }
                 }
                 else
@@ -667,7 +667,7 @@ namespace QuabeRa
                             if (nierozpoznani > 0)
                                 L?.Warning($"Nie rozpoznano odbiorcy na {Odmien(nieRozpoznaneCnt, "dokumencie", "dokumentach", "", true)}");
                             else
-                                L?.Info($"Nie rozpoznano kontrahenta na {Odmien(nieRozpoznaneCnt, "dokumencie", "dokumentach", "", true)}");
+                                L?.Info($"Nie rozpoznano odbiorcy na {Odmien(nieRozpoznaneCnt, "dokumencie", "dokumentach", "", true)}");
                         }
                     }
                     else
