@@ -24,7 +24,7 @@ public sealed class Srodowisko : IDisposable
     public readonly MilaFenDb Db = new();
     private readonly string polaczenie;
     private readonly Process ksef;
-    private readonly List<string> ksefLog = new();
+    private readonly int ksefPoczatek;
 
     private static string Szukaj(string d) => File.Exists(Path.Combine(d, "QuabeRa.sln")) ? d : Szukaj(Path.GetDirectoryName(d.TrimEnd('/')));
 
@@ -49,17 +49,15 @@ public sealed class Srodowisko : IDisposable
         l.Start();
         Url = $"http://127.0.0.1:{((IPEndPoint)l.LocalEndpoint).Port}";
         l.Stop();
-        ksef = Process.Start(new ProcessStartInfo("dotnet", [Path.Combine(Repo, "stubs/KSeF/bin/" + Bin + "KSeF.dll"), Faktury, Nip, Token, Path.Combine(Folder, "tokencert.pem"), Url]) { RedirectStandardOutput = true });
-        ksef.OutputDataReceived += (_, e) => { lock (ksefLog) ksefLog.Add(e.Data); };
-        ksef.BeginOutputReadLine();
+        ksef = Process.Start(new ProcessStartInfo("/bin/sh", ["-c", "exec dotnet \"$@\" > ksef.log", "sh", Path.Combine(Repo, "stubs/KSeF/bin/" + Bin + "KSeF.dll"), Faktury, Nip, Token, "tokencert.pem", Url]) { WorkingDirectory = Folder });
         using HttpClient h = new();
         for (int i = 0; i < 100; i++, Thread.Sleep(100))
             try { if (h.GetAsync(Url + "/v2/security/public-key-certificates").Result.IsSuccessStatusCode) break; } catch (AggregateException) { }
-        lock (ksefLog) ksefLog.Clear();
+        ksefPoczatek = File.ReadAllText(Path.Combine(Folder, "ksef.log")).Length;
     }
 
     /// <summary>Zapytania, które dostał stand-in KSeF</summary>
-    public string KsefLog { get { lock (ksefLog) return string.Join("\n", ksefLog); } }
+    public string KsefLog => File.ReadAllText(Path.Combine(Folder, "ksef.log"))[ksefPoczatek..];
 
     /// <summary>Wiersz KSEFKONF logujący się tokenem; zmien ustawia inne kolumny</summary>
     public int Konfiguracja(string dodatkowe, Action<Ksefkonf> zmien = null)

@@ -23,10 +23,14 @@ ConcurrentDictionary<string, bool> sesje = new();                           // a
 var builder = WebApplication.CreateBuilder();
 builder.Logging.ClearProviders();
 var app = builder.Build();
-app.Use(async (c, next) =>
+app.Use((c, next) =>
 {
-    await next();
-    Console.WriteLine($"{DateTime.Now:HH:mm:ss} {c.Request.Method} {c.Request.Path} {c.Response.StatusCode}");
+    c.Response.OnStarting(() =>
+    {
+        Console.WriteLine($"{DateTime.Now:HH:mm:ss} {c.Request.Method} {c.Request.Path} {c.Response.StatusCode}");
+        return Task.CompletedTask;
+    });
+    return next();
 });
 var api = app.MapGroup("/v2");
 
