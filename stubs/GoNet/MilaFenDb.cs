@@ -24,11 +24,10 @@ public class MilaFenDb
     /// <summary>Parametr zapytania; nazwa jak w SQL (@NAZWA) bez względu na wielkość liter</summary>
     public FbParameter P(string name, object value) => new("@" + name.ToUpperInvariant(), value ?? DBNull.Value);
 
-    /// <summary>Polecenie w transakcji; transakcja już zatwierdzona nie jest używana</summary>
+    /// <summary>Polecenie w transakcji (po jej zatwierdzeniu klient Firebird wykonuje je poza nią)</summary>
     private FbCommand Polecenie(string sql, IDbTransaction t, FbParameter[] ps)
     {
-        FbTransaction tr = t as FbTransaction;
-        FbCommand c = new(sql, Polaczenie, tr?.Connection == null ? null : tr);
+        FbCommand c = new(sql, Polaczenie, t as FbTransaction);
         c.Parameters.AddRange(ps);
         return c;
     }
