@@ -808,13 +808,13 @@ namespace QuabeRa
                 // Runs on every login, with no setting to turn it off, and covers all
                 // configurations.
                 cnt = DB.ExecuteNonQuery(DB.AktualizujIdWaluty, t);
-                t.Commit();
                 L?.Info($"Zaaktualizowano walutę dla {Odmien(cnt, "dokumentu", "dokumentów", "", true)} {Stoper.Stop()}");
                 string x = DB.GetScalar<string>(DB.NierozpoznaneWaluty, t, string.Empty);
                 if (!x.IsEmpty())
                 {
                     L?.Warning($"Nierozpoznane waluty: {x}");
                 }
+                t.Commit();
             }
             catch (Exception ex)
             {
