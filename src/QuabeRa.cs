@@ -15,11 +15,11 @@ namespace QuabeRa
     using static MilaFenCommon.CommonRecords;
 
     /// <summary>
-    /// Invoice entry with the seller's tax number (Nip) alongside the system's invoice number
-    /// (Numerksef); KsefRec2 carries the same entry without it.
+    /// Invoice entry with the tax number (Nip) of the party to match, alongside the system's invoice
+    /// number (Numerksef); KsefRec carries the same entry without it.
     /// </summary>
-    public record KsefRec1(int Id, string Nip, string Numerksef, string Nazwa);
-    public record KsefRec2(int Id, string Numerksef, string Nazwa);
+    public record KsefRecNip(int Id, string Nip, string Numerksef, string Nazwa);
+    public record KsefRec(int Id, string Numerksef, string Nazwa);
 }
 
 class Program

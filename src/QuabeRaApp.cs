@@ -521,11 +521,11 @@ namespace QuabeRa
                 try
                 {
                     int nieRozpoznaneCnt = 0;
-                    List<KsefRec1> l = null;
+                    List<KsefRecNip> l = null;
                     if (DB.GetRecordList(DB.DoRozpoznaniaKontrahenci, ref l, t) > 0)
                     {
                         DB.GetDictionary(DB.KontrahenciNip, out Dictionary<string, int> d, t);
-                        foreach (KsefRec1 rec in l)
+                        foreach (KsefRecNip rec in l)
                         {
                             int idkontrahenta = -1;
                             // The tax number cache holds known contractors. When it misses, the
@@ -616,11 +616,11 @@ namespace QuabeRa
                 try
                 {
                     int nieRozpoznaneCnt = 0;
-                    List<KsefRec1> l = null;
+                    List<KsefRecNip> l = null;
                     if (DB.GetRecordList(DB.DoRozpoznaniaOdbiorcy, ref l, t) > 0)
                     {
                         DB.GetDictionary(DB.KontrahenciNip, out Dictionary<string, int> d, t);
-                        foreach (KsefRec1 rec in l)
+                        foreach (KsefRecNip rec in l)
                         {
                             int idodbiorcy = -1;
                             // Recipients are looked up in the same contractor dictionary by tax
@@ -714,10 +714,10 @@ namespace QuabeRa
                 try
                 {
                     int nieRozpoznaneCnt = 0;
-                    List<KsefRec2> l = null;
+                    List<KsefRec> l = null;
                     if (DB.GetRecordList(DB.DoRozpoznaniaParagony, ref l, t) > 0)
                     {
-                        foreach (KsefRec2 rec in l)
+                        foreach (KsefRec rec in l)
                         {
                             int idkontrahenta = -1;
                             // Lookup order for documents without a buyer: exact full name, then
