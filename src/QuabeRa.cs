@@ -1,19 +1,5 @@
-using MilaFenCommon;
-using System.Data.SqlTypes;
-using System.Text.Json;
-using System.Xml.XPath;
-using System.Net.Http.Json;
-using System.Text.Json.Serialization;
-using System.Security.Cryptography.X509Certificates;
-using System.Net.Http.Headers;
-using System.Security.Cryptography;
-using System.Security.Cryptography.Xml;
-
 namespace QuabeRa
 {
-    using System.Diagnostics.Metrics;
-    using static MilaFenCommon.CommonRecords;
-
     /// <summary>
     /// Invoice entry with the tax number (Nip) of the party to match, alongside the system's invoice
     /// number (Numerksef); KsefRec carries the same entry without it.

@@ -9,7 +9,6 @@ using System.Xml;
 using static GoNetCommon.Consts.FieldValues;
 using static GoNetCommon.Extensions;
 using static GoNetCommon.Utils.String;
-using Console = System.Console;
 
 namespace QuabeRa
 {

@@ -1,5 +1,4 @@
 using MilaFenCommon;
-using System.Reflection.Metadata.Ecma335;
 
 namespace QuabeRa;
 

@@ -7,8 +7,6 @@ using System.Reflection;
 
 namespace MilaFenCommon;
 
-public static class CommonRecords { }
-
 public class MilaFenDb
 {
     public FbConnection Polaczenie;
