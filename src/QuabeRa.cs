@@ -15,7 +15,6 @@ class Program
     /// </summary>
     static void Main(string[] args)
     {
-        QuabeRa.QuabeRaApp g = new();
-        g.Execute();
+        new QuabeRa.QuabeRaApp().Execute();
     }
 }
