@@ -318,7 +318,7 @@ namespace QuabeRa
                         // The pause between downloads grows with the number of pending files. With
                         // up to 8 files it is 150 ms. With 9 to 16 files it is 3.8 s, and with
                         // more it is 4 s. For example, 20 files wait about 80 s in total.
-                        switch (d.Count())
+                        switch (d.Count)
                         {
                             case <= 8:
                                 delayMs = 150;
@@ -399,7 +399,7 @@ namespace QuabeRa
                 // Only documents that already have XML but no HTML are selected, so a document is
                 // converted once and is picked up again only if its HTML is cleared.
                 Ksef[] ksefy = DB.GetDbEntities<Ksef>(t, 0, ("SQL", "HTML IS NULL AND XML IS NOT NULL"), ("IDKSEFKONF", IdKsefkonf));
-                if (ksefy.Count() > 0)
+                if (ksefy.Length > 0)
                 {
                     long size = 0;
                     try
