@@ -77,7 +77,7 @@ namespace QuabeRa
             L.Info("Bieżąca konfiguracja klienta KSeF");
             L.Info($" - URL: {Ksefkonf.Url}");
             L.Debug($" - QR URL: {Ksefkonf.Qrlink}");
-            L.Info($" - typ autoryzacji: {(Ksefkonf.Authtype == 0 ? "token KSeF" : "certyfikat KSeF")}");
+            L.Info($" - typ autoryzacji: {(Ksefkonf.Authtype == (int)KSEFKONF.AUTHTYPE.TOKEN ? "token KSeF" : "certyfikat KSeF")}");
             L.Debug($" - typ identyfikatora podmiotu: {Ksefkonf.Identtype}");
             L.Info($" - identyfikator podmiotu: {Ksefkonf.Identvalue}");
             L.Info($" - dokumenty od: {Ksefkonf.GetParam(KSEFKONF.DODATKOWE.DATAOD, "2026-04-01")}");
